@@ -25,6 +25,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
     {
         private readonly ILogger _logger = LoggerManager.Get("Gateway");
 
+        private ServiceHost _serviceHost;
+
 
         #region Constructors
 
@@ -36,6 +38,31 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
             ModbusTcpServer.Instance.NumberOfClientsConnectedChanged += this.NotifyNumberOfClientsConnected;
             ModbusTcpServer.Instance.FrameReceived += this.NotifyFrameReceived;
             ModbusTcpServer.Instance.FrameSent += this.NotifyFrameSent;
+        }
+
+        #endregion
+
+
+        #region ServiceBase members
+
+        /// <summary>
+        /// Opens the WCF endpoints configured for this instance, then starts the Modbus TCP server.
+        /// </summary>
+        protected override void OnStart(string[] args)
+        {
+            this._serviceHost = new ServiceHost(this);
+            this._serviceHost.Open();
+            this.StartModbusTcpServer();
+        }
+
+
+        /// <summary>
+        /// Stops the Modbus TCP server, then closes the WCF endpoints.
+        /// </summary>
+        protected override void OnStop()
+        {
+            this.StopModbusTcpServer();
+            this._serviceHost.Close();
         }
 
         #endregion
@@ -142,7 +169,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                     // The value is space-separated hex, and the answer gets one slot per token.
                     string[] tabValueNetManage = valueNetManage.Split(' ');
                     answer = new byte[tabValueNetManage.Length];
-                    for (int i = 0; i < tabValueNetManage.Length - 1; i++)
+                    for (int i = 0; i < tabValueNetManage.Length; i++)
                     {
                         // A token that is not hex throws FormatException, and a value above FF
                         // throws OverflowException.
@@ -177,7 +204,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                 {
                     string[] tabValueNetManage = valueNetManage.Split(' ');
                     answer = new byte[tabValueNetManage.Length];
-                    for (int i = 0; i < tabValueNetManage.Length - 1; i++)
+                    for (int i = 0; i < tabValueNetManage.Length; i++)
                     {
                         answer[i] = Convert.ToByte(tabValueNetManage[i], 16);
                     }

@@ -489,9 +489,9 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
             _connectedClients.Add(tcpClient);
             NumberConnectedClients = _connectedClients.Count;
 
-            // Linger is set to true, which the socket treats as a linger option, so closing waits
-            // for pending data to be sent.
-            tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, true);
+            // Linger is on with a timeout of 0 seconds, so closing the socket drops unsent data and
+            // resets the connection at once.
+            tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, new LingerOption(true, 0));
 
             //start read operaitons to determine which operation to treat next
             ReadHeaderAsync(tcpClient);
