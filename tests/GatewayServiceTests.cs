@@ -216,7 +216,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
                 gateway.Stop();
                 Assert.True(gateway.HasExited);
                 Assert.False(GatewayProcess.IsListening(GatewayProcess.Port));
-                Assert.False(new[] { 8731, 8732, 8733 }.Any(GatewayProcess.IsListening));
+                Assert.All(new[] { 8731, 8732, 8733 }, port => Assert.False(GatewayProcess.IsListening(port)));
             }
         }
 
