@@ -39,6 +39,9 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
             {
                 Thread.Sleep(100);
             }
+
+            // The probe above is a client too: its count must be over before a test begins.
+            this.WaitForOutput("Closing TCP client connection", 10000);
         }
 
         public static int Port
@@ -101,6 +104,17 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
             {
                 return !(e.InnerException is SocketException) || ((SocketException)e.InnerException).SocketErrorCode != SocketError.TimedOut;
             }
+        }
+
+        public bool WaitForOutput(string text, int milliseconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!this.Output.Contains(text) && watch.ElapsedMilliseconds < milliseconds)
+            {
+                Thread.Sleep(50);
+            }
+
+            return this.Output.Contains(text);
         }
 
         /// <summary>

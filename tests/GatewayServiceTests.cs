@@ -115,7 +115,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
             IGatewayManagerSpyService spy = factory.CreateChannel();
 
             spy.StartGatewayManagerIfNotRunning(7);
-            Assert.True(this.WaitForOutput("gateway manager: started with arguments: /hidden"));
+            Assert.True(this._gateway.WaitForOutput("gateway manager: started with arguments: /hidden", 3000));
             Assert.Contains("run-as helper: starting ./GatewayManager.sh in session 7", this._gateway.Output);
 
             string manager = Path.Combine(Path.GetTempPath(), GatewayProcess.Setting("GatewayManagerProcessName"));
@@ -123,7 +123,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
             using (Process running = Process.Start(manager, "30"))
             {
                 spy.StartGatewayManagerIfNotRunning(8);
-                Assert.False(this.WaitForOutput("in session 8"));
+                Assert.False(this._gateway.WaitForOutput("in session 8", 3000));
                 running.Kill();
             }
 
@@ -134,17 +134,6 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
         {
             byte[] name = Encoding.UTF8.GetBytes(symbolicName);
             return new byte[] { unit, 0x64, 0x03, 0xE8, (byte)name.Length }.Concat(name).ToArray();
-        }
-
-        private bool WaitForOutput(string text)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!this._gateway.Output.Contains(text) && watch.ElapsedMilliseconds < 3000)
-            {
-                Thread.Sleep(50);
-            }
-
-            return this._gateway.Output.Contains(text);
         }
     }
 
