@@ -3,6 +3,7 @@
 // length, 0, 0] then up to 60 payload bytes.
 namespace LibUsbDotNet
 {
+    using System;
     using System.Collections.Generic;
     using System.Linq;
 
@@ -54,7 +55,7 @@ namespace LibUsbDotNet
             var frames = new List<byte[]>();
             for (int offset = 0; offset < answer.Length; offset += MaxPayload)
             {
-                int length = System.Math.Min(MaxPayload, answer.Length - offset);
+                int length = Math.Min(MaxPayload, answer.Length - offset);
                 byte type = (byte)(offset + length < answer.Length ? 0x00 : 0x01);
                 frames.Add(new byte[] { type, (byte)length, 0, 0 }.Concat(answer.Skip(offset).Take(length)).ToArray());
             }
@@ -93,24 +94,30 @@ namespace LibUsbDotNet
 
             byte unit = request[0];
             byte function = request[1];
+            Func<byte, byte[]> exception = code => WithCrc(new byte[] { unit, (byte)(function | 0x80), code });
             if (function != 0x03 && function != 0x06 && function != 0x10)
             {
-                return WithCrc(new byte[] { unit, (byte)(function | 0x80), 0x01 });
+                return exception(0x01);
             }
 
-            int start = request.Length < 8 ? 0 : (request[2] << 8) | request[3];
-            int value = request.Length < 8 ? 0 : (request[4] << 8) | request[5];
+            if (request.Length < 8)
+            {
+                return exception(0x03);
+            }
+
+            int start = (request[2] << 8) | request[3];
+            int value = (request[4] << 8) | request[5];
             int quantity = function == 0x06 ? 1 : value;
             int maxQuantity = function == 0x10 ? 123 : 125;
-            if (request.Length < 8 || quantity < 1 || quantity > maxQuantity
+            if (quantity < 1 || quantity > maxQuantity
                 || (function == 0x10 && (request.Length < 9 + (2 * quantity) || request[6] != 2 * quantity)))
             {
-                return WithCrc(new byte[] { unit, (byte)(function | 0x80), 0x03 });
+                return exception(0x03);
             }
 
             if (start + quantity > this._registers.Length)
             {
-                return WithCrc(new byte[] { unit, (byte)(function | 0x80), 0x02 });
+                return exception(0x02);
             }
 
             lock (this._registers)
