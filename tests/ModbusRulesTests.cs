@@ -44,6 +44,9 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
             byte[] otherSlave = { 2, 3, 2, 0, 1, 0, 0 };
             Assert.Null(new ModbusExecution().ExecuteRequest(new DeviceStream(otherSlave), new byte[] { 1, 3, 0, 0, 0, 1 }, null, 0));
 
+            byte[] exception = { 1, 0x83, 2, 0xC0, 0xF1 };
+            Assert.Equal(exception, new ModbusExecution().ExecuteRequest(new DeviceStream(exception), new byte[] { 1, 3, 0, 9, 0, 1 }, null, 0));
+
             byte[] cut = { 1, 3, 4, 0, 1 };
             Assert.Throws<TimeoutException>(() => new ModbusExecution().ExecuteRequest(new DeviceStream(cut), new byte[] { 1, 3, 0, 0, 0, 2 }, null, 0));
             Assert.Throws<TimeoutException>(() => new ModbusExecution().ExecuteRequest(new DeviceStream(cut), new byte[] { 1, 3, 0, 0, 0, 2 }, 9, 0));

@@ -272,8 +272,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
 
 
             // With lengthPosition 2 and header 01 03 04, 4 + 2 = 6 more bytes are read, 9 in
-            // total.
-            int responseLength = tmpResponse[lengthPosition];
+            // total. An exception response holds the exception code there, so only the CRC follows.
+            int responseLength = functionCode == tmpResponse[1] ? tmpResponse[lengthPosition] : 0;
 
             tmpResponse = new byte[responseLength + 2];
 
