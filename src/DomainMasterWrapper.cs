@@ -52,8 +52,16 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
             return null;
         }
 
+        /// <summary>
+        /// A master created before is disposed first, so its USB connection is released.
+        /// </summary>
         public void CreateNewMaster()
         {
+            if (this.Master != null)
+            {
+                this.Master.Dispose();
+            }
+
             this.Master = new ModbusMaster(new UsbCommunicationManager(new DeviceFinderHelper()));
         }
 

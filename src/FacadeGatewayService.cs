@@ -72,7 +72,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
 
         /// <summary>
         /// Static, so it is shared across instances; it holds the duplex callback channel of each
-        /// connected client.
+        /// connected client. WCF calls and server events reach it on several threads, so it is
+        /// read and changed only under its lock.
         /// </summary>
         private static readonly List<IFacadeGatewayClientNotification> CallbackChannels = new List<IFacadeGatewayClientNotification>();
 
@@ -84,10 +85,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         public void Connect()
         {
             var currentChannel = OperationContext.Current.GetCallbackChannel<IFacadeGatewayClientNotification>();
-            if (!FacadeGatewayService.CallbackChannels.Contains(currentChannel))
+            lock (FacadeGatewayService.CallbackChannels)
             {
-                this._logger.LogInfo("Connect to service");
-                FacadeGatewayService.CallbackChannels.Add(currentChannel);
+                if (!FacadeGatewayService.CallbackChannels.Contains(currentChannel))
+                {
+                    this._logger.LogInfo("Connect to service");
+                    FacadeGatewayService.CallbackChannels.Add(currentChannel);
+                }
             }
         }
 
@@ -98,10 +102,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         public void Disconnect()
         {
             var currentChannel = OperationContext.Current.GetCallbackChannel<IFacadeGatewayClientNotification>();
-            if (FacadeGatewayService.CallbackChannels.Contains(currentChannel))
+            lock (FacadeGatewayService.CallbackChannels)
             {
-                this._logger.LogInfo("Disconnect from service");
-                FacadeGatewayService.CallbackChannels.Remove(currentChannel);
+                if (FacadeGatewayService.CallbackChannels.Contains(currentChannel))
+                {
+                    this._logger.LogInfo("Disconnect from service");
+                    FacadeGatewayService.CallbackChannels.Remove(currentChannel);
+                }
             }
         }
 
@@ -242,10 +249,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         /// </summary>
         private void NotifyNumberOfClientsConnected(object sender, EventArgs e)
         {
-            foreach (IFacadeGatewayClientNotification callbackChannel in FacadeGatewayService.CallbackChannels)
+            lock (FacadeGatewayService.CallbackChannels)
             {
-                var threadInfo = new Tuple<IFacadeGatewayClientNotification, int>(callbackChannel, ModbusTcpServer.Instance.NumberConnectedClients);
-                ThreadPool.QueueUserWorkItem(this.DoNotifyNumberConnectedClients, threadInfo);
+                foreach (IFacadeGatewayClientNotification callbackChannel in FacadeGatewayService.CallbackChannels)
+                {
+                    var threadInfo = new Tuple<IFacadeGatewayClientNotification, int>(callbackChannel, ModbusTcpServer.Instance.NumberConnectedClients);
+                    ThreadPool.QueueUserWorkItem(this.DoNotifyNumberConnectedClients, threadInfo);
+                }
             }
         }
 
@@ -306,10 +316,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         /// </summary>
         private void NotifyFrameReceived(object sender, FrameEventArgs e)
         {
-            foreach (IFacadeGatewayClientNotification callbackChannel in FacadeGatewayService.CallbackChannels)
+            lock (FacadeGatewayService.CallbackChannels)
             {
-                var threadInfo = new Tuple<IFacadeGatewayClientNotification, string>(callbackChannel, e.Frame);
-                ThreadPool.QueueUserWorkItem(this.DoNotifyFrameReceived, threadInfo);
+                foreach (IFacadeGatewayClientNotification callbackChannel in FacadeGatewayService.CallbackChannels)
+                {
+                    var threadInfo = new Tuple<IFacadeGatewayClientNotification, string>(callbackChannel, e.Frame);
+                    ThreadPool.QueueUserWorkItem(this.DoNotifyFrameReceived, threadInfo);
+                }
             }
         }
 
@@ -365,10 +378,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         /// </summary>
         private void NotifyFrameSent(object sender, FrameEventArgs e)
         {
-            foreach (IFacadeGatewayClientNotification callbackChannel in FacadeGatewayService.CallbackChannels)
+            lock (FacadeGatewayService.CallbackChannels)
             {
-                var threadInfo = new Tuple<IFacadeGatewayClientNotification, string>(callbackChannel, e.Frame);
-                ThreadPool.QueueUserWorkItem(this.DoNotifyFrameSent, threadInfo);
+                foreach (IFacadeGatewayClientNotification callbackChannel in FacadeGatewayService.CallbackChannels)
+                {
+                    var threadInfo = new Tuple<IFacadeGatewayClientNotification, string>(callbackChannel, e.Frame);
+                    ThreadPool.QueueUserWorkItem(this.DoNotifyFrameSent, threadInfo);
+                }
             }
         }
 

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using JaldeMex.Automation.SoMachineBasic.Common.CommonCore.Log;
 using JaldeMex.Automation.SoMachineBasic.Common.CommonHelper;
@@ -207,8 +208,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
 
         /// <summary>
         /// Disposes the wrapper before unloading its domain, and logs failures without rethrowing
-        /// them. Both fields end up null, so calling it twice is harmless.
+        /// them. Both fields end up null, so calling it twice is harmless. Synchronized with
+        /// TreatModbusRequest, so the wrapper is not torn down while another client uses it.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CloseWrapper()
         {
             if (_wrapper != null)
@@ -352,7 +355,11 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                 this.LogInfo("Closing clients... ({0})", NumberConnectedClients);
                 // Iterates over a copy because CloseConnection removes entries from
                 // _connectedClients.
-                TcpClient[] tcpClients = _connectedClients.ToArray();
+                TcpClient[] tcpClients;
+                lock (_connectedClients)
+                {
+                    tcpClients = _connectedClients.ToArray();
+                }
                 foreach (var tcpClient in tcpClients)
                 {
                     CloseConnection(tcpClient);
@@ -485,9 +492,12 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         private void CommunicateWithConnectedClient(TcpClient tcpClient)
         {
             // _connectedClients is a plain List. It is touched from the listen thread and from I/O
-            // callbacks without a lock.
-            _connectedClients.Add(tcpClient);
-            NumberConnectedClients = _connectedClients.Count;
+            // callbacks, so every change is made under its lock.
+            lock (_connectedClients)
+            {
+                _connectedClients.Add(tcpClient);
+                NumberConnectedClients = _connectedClients.Count;
+            }
 
             // Linger is on with a timeout of 0 seconds, so closing the socket drops unsent data and
             // resets the connection at once.
@@ -500,8 +510,11 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         private void CloseConnection(TcpClient tcpClient)
         {
             this.LogInfo("Closing TCP client connection");
-            _connectedClients.Remove(tcpClient);
-            NumberConnectedClients = _connectedClients.Count;
+            lock (_connectedClients)
+            {
+                _connectedClients.Remove(tcpClient);
+                NumberConnectedClients = _connectedClients.Count;
+            }
 
             if (tcpClient != null && tcpClient.Client != null)
             {
@@ -520,6 +533,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                     } // In case socket has been shutdown before
                 }
 
+                tcpClient.Client.Close();
                 // Clearing Client keeps a second CloseConnection call from another failed callback
                 // from touching the socket again.
                 tcpClient.Client = null;
@@ -546,7 +560,14 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
             //make sure we don't get any error, whatever happens just stop this client connection
             try
             {
-                state.DataLength = state.Stream.EndRead(iar);
+                int numberReadBytes = state.Stream.EndRead(iar);
+                state.DataLength += numberReadBytes;
+                if (numberReadBytes > 0 && state.DataLength < state.Data.Length)
+                {
+                    state.Stream.BeginRead(state.Data, state.DataLength, state.Data.Length - state.DataLength, ReadHeaderCallback, state);
+                    return;
+                }
+
                 OnHeaderRead(state);
             }
             catch (IOException)
@@ -596,7 +617,14 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
             //make sure we don't get any error, whatever happens just stop this client connection
             try
             {
-                state.DataLength = state.Stream.EndRead(iar);
+                int numberReadBytes = state.Stream.EndRead(iar);
+                state.DataLength += numberReadBytes;
+                if (numberReadBytes > 0 && state.DataLength < state.Data.Length)
+                {
+                    state.Stream.BeginRead(state.Data, state.DataLength, state.Data.Length - state.DataLength, ReadMessageCallback, state);
+                    return;
+                }
+
                 OnMessageRead(state);
             }
             catch (IOException)
@@ -604,12 +632,17 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                 this.LogWarn("IO Exception when reading message, closing connection...");
                 CloseConnection(state.Client);
             }
+            catch (Exception ex)
+            {
+                this.LogWarn("Exception when treating message, closing connection... {0}", ex);
+                CloseConnection(state.Client);
+            }
         }
 
         private void OnMessageRead(StreamReadData data)
         {
-            // A single BeginRead may return fewer bytes than asked. Here any short read is treated
-            // as a framing error and closes the client, and no further read is attempted.
+            // ReadMessageCallback reads on until the message is whole, so a short count means the
+            // peer closed its side before the end of the message, and the client is closed.
             if (data.DataLength != data.Data.Length)
             {
                 this.LogInfo(NonLocalized.CommunicateWithClientWrongLength);
@@ -626,8 +659,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
 
             OnFrameReceived(new FrameEventArgs(message));
             // This runs on the I/O callback thread and blocks it for the whole USB round trip.
-            // Exceptions rethrown from TreatModbusRequest are not IOException, so they escape the
-            // callback.
+            // Exceptions rethrown from TreatModbusRequest close this client in ReadMessageCallback.
             var response = TreatModbusRequest(message, message.Length);
             if (response == null)
             {
@@ -679,6 +711,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         /// <param name="message"></param>
         /// <param name="numberReadBytes"></param>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private byte[] TreatModbusRequest(byte[] message, int numberReadBytes)
         {
             byte[] tcpFrameResponse = null;

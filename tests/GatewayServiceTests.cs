@@ -36,6 +36,14 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
             {
                 Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 3, 5, 0x64, 1 }, GatewayProcess.Exchange(client, 1, RegisterDevice(5, "PLC1")));
                 Assert.Equal(new byte[] { 0, 2, 0, 0, 0, 3, 5, 0x64, 0 }, GatewayProcess.Exchange(client, 2, RegisterDevice(5, "PLC9")));
+
+                using (var shortRequest = new TcpClient("127.0.0.1", GatewayProcess.Port))
+                {
+                    shortRequest.GetStream().Write(new byte[] { 0, 3, 0, 0, 0, 3, 5, 0x64, 3 }, 0, 9);
+                    Assert.True(GatewayProcess.IsClosedByServer(shortRequest));
+                }
+
+                Assert.Equal(new byte[] { 0, 4, 0, 0, 0, 3, 5, 0x64, 1 }, GatewayProcess.Exchange(client, 4, RegisterDevice(5, "PLC1")));
             }
         }
 
@@ -54,6 +62,18 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
 
                 GatewayProcess.Exchange(client, 3, RegisterDevice(1, "PLC9"));
                 Assert.Equal(new byte[] { 0, 4, 0, 0, 0, 1, 1 }, GatewayProcess.Exchange(client, 4, 1, 3, 0, 100, 0, 1));
+
+                // One client registers an absent controller, which tears the USB domain down,
+                // while another goes on reading.
+                using (var other = new TcpClient("127.0.0.1", GatewayProcess.Port))
+                {
+                    var registering = new Thread(() => Array.ForEach(new byte[8], i => GatewayProcess.Exchange(other, 5, RegisterDevice(1, "PLC9"))));
+                    registering.Start();
+                    while (registering.IsAlive)
+                    {
+                        Assert.Equal(new byte[] { 0, 6, 0, 0, 0, 1, 1 }, GatewayProcess.Exchange(client, 6, 1, 3, 0, 100, 0, 1));
+                    }
+                }
             }
         }
 

@@ -7,6 +7,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
     using System.Linq;
     using System.Reflection;
     using System.Text;
+    using System.Threading.Tasks;
 
     using JaldeMex.Automation.SoMachineBasic.Communication.Modbus.Data;
     using JaldeMex.Automation.SoMachineBasic.Communication.Modbus.Message.Umas;
@@ -36,7 +37,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
         }
 
         [Fact]
-        public void SerialExchangeRulesByFunction()
+        public async Task SerialExchangeRulesByFunction()
         {
             byte[] umas = { 1, 0x5A, 0, 2, 0xAA, 0xBB, 0xCC };
             Assert.Equal(umas, new ModbusExecution().ExecuteRequest(new DeviceStream(umas), new byte[] { 1, 0x5A, 0 }, null, 0));
@@ -50,6 +51,17 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
             byte[] cut = { 1, 3, 4, 0, 1 };
             Assert.Throws<TimeoutException>(() => new ModbusExecution().ExecuteRequest(new DeviceStream(cut), new byte[] { 1, 3, 0, 0, 0, 2 }, null, 0));
             Assert.Throws<TimeoutException>(() => new ModbusExecution().ExecuteRequest(new DeviceStream(cut), new byte[] { 1, 3, 0, 0, 0, 2 }, 9, 0));
+
+            // A stream that has ended gives 0 bytes: a whole answer is still returned, a cut one throws.
+            Func<byte[], DeviceStream> ended = answer => new DeviceStream(answer) { Ended = true };
+            Task endedStreams = Task.Run(() =>
+            {
+                Assert.Equal(umas, new ModbusExecution().ExecuteRequest(ended(umas), new byte[] { 1, 0x5A, 0 }, null, 0));
+                Assert.Throws<EndOfStreamException>(() => new ModbusExecution().ExecuteRequest(ended(cut), new byte[] { 1, 3, 0, 0, 0, 2 }, null, 0));
+                Assert.Throws<EndOfStreamException>(() => new ModbusExecution().ExecuteRequest(ended(cut), new byte[] { 1, 3, 0, 0, 0, 2 }, 9, 0));
+            });
+            Assert.Same(endedStreams, await Task.WhenAny(endedStreams, Task.Delay(10000)));
+            await endedStreams;
         }
 
         [Fact]
@@ -109,7 +121,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
         }
 
         /// <summary>
-        /// Plays a serial device: keeps what is written, and gives the answer, then times out.
+        /// Plays a serial device: keeps what is written, and gives the answer, then times out, or
+        /// gives 0 bytes once it has ended.
         /// </summary>
         private class DeviceStream : MemoryStream
         {
@@ -123,6 +136,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
 
             public override int ReadTimeout { get; set; }
 
+            public bool Ended { get; set; }
+
             public override void Write(byte[] buffer, int offset, int count)
             {
                 this.Written.Write(buffer, offset, count);
@@ -131,7 +146,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Tests
             public override int Read(byte[] buffer, int offset, int count)
             {
                 int read = base.Read(buffer, offset, count);
-                if (read == 0)
+                if (read == 0 && !this.Ended)
                 {
                     throw new TimeoutException();
                 }

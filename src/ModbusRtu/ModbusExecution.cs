@@ -128,8 +128,14 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
                             {
                                 // Stream.Read may return fewer bytes than asked, so reads repeat
                                 // until responseSize bytes are in. On a timeout the stream is
-                                // flushed and the exception rethrown.
-                                bytesReadCounter += stream.Read(response, bytesReadCounter, response.Length - bytesReadCounter);
+                                // flushed and the exception rethrown; an ended stream throws.
+                                int bytesRead = stream.Read(response, bytesReadCounter, response.Length - bytesReadCounter);
+                                if (bytesRead == 0)
+                                {
+                                    throw new EndOfStreamException();
+                                }
+
+                                bytesReadCounter += bytesRead;
 
                                 if (bytesReadCounter == response.Length)
                                 {
@@ -183,8 +189,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
 
 
         /// <summary>
-        /// Reads up to count bytes. With forceTheLength, a timeout propagates. Otherwise a timeout
-        /// after any data stops reading, and a timeout with no data is retried up to three times,
+        /// Reads up to count bytes. With forceTheLength, a timeout or the end of the stream
+        /// propagates. Otherwise the end of the stream or a timeout after any data stops reading, and a timeout with no data is retried up to three times,
         /// 100 ms apart. The result is trimmed to what arrived, so 10 of 1024 bytes gives a 10-byte
         /// array.
         /// </summary>
@@ -199,7 +205,18 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
             {
                 try
                 {
-                    read += stream.Read(response, read, count - read);
+                    int bytesRead = stream.Read(response, read, count - read);
+                    if (bytesRead == 0)
+                    {
+                        if (forceTheLength)
+                        {
+                            throw new EndOfStreamException();
+                        }
+
+                        neededRead = 0;
+                    }
+
+                    read += bytesRead;
                 }
 
                 catch (TimeoutException)
@@ -322,7 +339,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
 
         /// <summary>
         /// Fills the buffer over as many reads as needed. A timeout always propagates, even after
-        /// partial data.
+        /// partial data, and the end of the stream before the buffer is full throws.
         /// </summary>
         private static void ReadOnStream(Stream stream, byte[] tmpResponse)
         {
@@ -333,7 +350,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
             {
                 try
                 {
-                    bytesRead += stream.Read(tmpResponse, bytesRead, tmpResponse.Length - bytesRead);
+                    int count = stream.Read(tmpResponse, bytesRead, tmpResponse.Length - bytesRead);
+                    if (count == 0)
+                    {
+                        throw new EndOfStreamException();
+                    }
+
+                    bytesRead += count;
                     if (bytesRead == tmpResponse.Length)
                     {
                         responseComplete = true;

@@ -34,17 +34,16 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
 
         public byte[] ExecuteModbusRequest(byte[] request)
         {
-            Open();
-
             try
             {
+                Open();
                 var modbus = new ModbusExecution();
                 return modbus.ExecuteRequest(GetStream(), request, null, _silentPeriod);
             }
             finally
             {
-                // The port is closed after every request, even a failed one, so it is never held
-                // open between requests.
+                // The port is closed after every request, even a failed one or one whose open
+                // failed, so it is never held open between requests.
                 Close();
             }
         }
@@ -150,13 +149,14 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
             }
             catch (IOException ioe)
             {
-                // Here an I/O or access error is logged but not rethrown, so the request still
-                // goes ahead on a closed port.
+                // An I/O or access error is logged and rethrown, so the caller sees its real cause.
                 _logger.LogError("Error while opening serial port {0}: {1}", new object[] { _serialPort.PortName, ioe.Message });
+                throw;
             }
             catch (UnauthorizedAccessException unAuthorized)
             {
                 _logger.LogError("Error while opening serial port {0}: {1}", new object[] { _serialPort.PortName, unAuthorized.Message });
+                throw;
             }
             catch (Exception e)
             {

@@ -173,9 +173,14 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
         {
             try
             {
-                this.OpenUsbCommunication();
-                this.DiscardInBuffer();
-                return this.ExecuteRequest(messageToSend);
+                // The device and its endpoints are opened under the exchange lock, so two first
+                // requests do not both open a reader.
+                lock (this._syncLock)
+                {
+                    this.OpenUsbCommunication();
+                    this.DiscardInBuffer();
+                    return this.ExecuteRequest(messageToSend);
+                }
             }
             catch (TimeoutException)
             {
@@ -687,6 +692,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
         public void Dispose()
         {
             this.Dispose(true);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
