@@ -190,9 +190,9 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
 
         /// <summary>
         /// Reads up to count bytes. With forceTheLength, a timeout or the end of the stream
-        /// propagates. Otherwise the end of the stream or a timeout after any data stops reading, and a timeout with no data is retried up to three times,
-        /// 100 ms apart. The result is trimmed to what arrived, so 10 of 1024 bytes gives a 10-byte
-        /// array.
+        /// propagates. Otherwise the end of the stream or a timeout after any data stops reading,
+        /// and a timeout with no data is retried up to three times, 100 ms apart. The result is
+        /// trimmed to what arrived, so 10 of 1024 bytes gives a 10-byte array.
         /// </summary>
         private static IEnumerable<byte> Read(Stream stream, int count, bool forceTheLength)
         {
