@@ -62,8 +62,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
 
         private Stream GetStream()
         {
-            // Returns null if the port has been disposed or did not open, and this null is passed
-            // on to the exchange.
+            // Returns null if the port has been disposed or is closed, and this null is passed on
+            // to the exchange. A port that did not open never gets here: Open rethrows its error.
             if ((_serialPort == null) || (_serialPort.IsOpen == false))
             {
                 return null;
