@@ -72,7 +72,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
         /// Set when a final frame arrives; the next fragment then starts a new message and clears
         /// the old payload.
         /// </summary>
-        private bool _lastUsbFramReceived;
+        private bool _lastUsbFrameReceived;
 
         private readonly IDeviceFinderHelper _deviceFinderHelper;
 
@@ -311,19 +311,19 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
         private IEnumerable<byte> Read(int count, bool forceTheLength)
         {
             var buffer = new byte[count];
-            int byteReceived = 0;
+            int bytesReceived = 0;
             // Ends once any byte arrives; the inner Read throws TimeoutException when nothing
             // comes within BufferTimeout. count must be positive, since with zero the inner Read
             // returns 0 and this loop never ends.
-            while (byteReceived == 0)
+            while (bytesReceived == 0)
             {
-                byteReceived += this.Read(buffer, byteReceived, count - byteReceived);
+                bytesReceived += this.Read(buffer, bytesReceived, count - bytesReceived);
             }
 
-            if (byteReceived != count && !forceTheLength)
+            if (bytesReceived != count && !forceTheLength)
             {
-                var cleanBuffer = new byte[byteReceived];
-                Array.Copy(buffer, 0, cleanBuffer, 0, byteReceived);
+                var cleanBuffer = new byte[bytesReceived];
+                Array.Copy(buffer, 0, cleanBuffer, 0, bytesReceived);
                 buffer = cleanBuffer;
             }
 
@@ -367,7 +367,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
                 // the desired configuration and interface must be selected.
 
                 // Select config #1
-                if (!wholeUsbDevice.SetConfiguration((byte)1))
+                if (!wholeUsbDevice.SetConfiguration(1))
                 {
                     this._logger.LogError("SetConfiguration Ko");
                     throw new NotSupportedException("SetConfiguration Ko");
@@ -429,17 +429,17 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
             int expectedCount = receivedBuffer[1];
             // One read can carry several frames back to back. Example: 30 bytes with length 10 are
             // handled as 14 bytes, then the remaining 16 recursively.
-            if (receivedCount > expectedCount + 4)
+            if (receivedCount > expectedCount + ResponseFrameStartLength)
             {
-                this.UsbDeviceReaderDataReceived(receivedBuffer.Take(expectedCount + 4).ToArray(), expectedCount + 4);
-                this.UsbDeviceReaderDataReceived(receivedBuffer.Skip(expectedCount + 4).ToArray(), receivedCount - (expectedCount + 4));
+                this.UsbDeviceReaderDataReceived(receivedBuffer.Take(expectedCount + ResponseFrameStartLength).ToArray(), expectedCount + ResponseFrameStartLength);
+                this.UsbDeviceReaderDataReceived(receivedBuffer.Skip(expectedCount + ResponseFrameStartLength).ToArray(), receivedCount - (expectedCount + ResponseFrameStartLength));
                 return;
             }
 
             lock (this._syncRoot)
             {
                 // Shorter than a header, so it is dropped; frames already queued are kept.
-                if (receivedCount < 4)
+                if (receivedCount < ResponseFrameStartLength)
                 {
                     this._logger.LogError(
                         "Too short usb frame: {0}", SequenceUtility.Join(receivedBuffer, ","));
@@ -454,7 +454,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
 
                         // Only an exactly sized final frame completes a message; otherwise the
                         // queued fragments stay.
-                        if (receivedCount != expectedCount + 4)
+                        if (receivedCount != expectedCount + ResponseFrameStartLength)
                         {
                             this._logger.LogWarn("-UsbDeviceReaderDataReceived.UsbHeaderLastFrame bad frame");
                         }
@@ -462,7 +462,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
                         {
                             // last frame
                             this._incomingFrames.Enqueue(receivedBuffer.Take(receivedCount).ToArray());
-                            this._lastUsbFramReceived = true;
+                            this._lastUsbFrameReceived = true;
                             // DecodeUsbFrames takes _syncRoot again; C# locks are reentrant, so
                             // this does not deadlock.
                             this.DecodeUsbFrames();
@@ -472,13 +472,13 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
                     case UsbHeaderFragmentedFrame:
                         // The first fragment after a finished message discards any unread payload,
                         // so an old reply is not mixed into the new one.
-                        if (this._lastUsbFramReceived)
+                        if (this._lastUsbFrameReceived)
                         {
-                            this._lastUsbFramReceived = false;
+                            this._lastUsbFrameReceived = false;
                             this._incomingData.Clear();
                         }
 
-                        if (receivedCount != expectedCount + 4)
+                        if (receivedCount != expectedCount + ResponseFrameStartLength)
                         {
                             this._logger.LogWarn("-UsbDeviceReaderDataReceived.UsbHeaderFragmentedFrame bad frame");
                             break;
@@ -509,7 +509,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
                     frame = this._incomingFrames.Dequeue();
 
                     // remove the header 4 bytes
-                    for (int i = 4; i < frame.Length; i++)
+                    for (int i = ResponseFrameStartLength; i < frame.Length; i++)
                     {
                         this._incomingData.Enqueue(frame[i]);
                     }
@@ -624,7 +624,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Usb
             ErrorCode ec = this._usbEndpointWriter.Write(frameSent.ToArray(), 0, frameSent.Count, this.BufferTimeout, out messageSent);
             if (ec != ErrorCode.None)
             {
-                this._logger.LogError("Error while writing request {0} ({1}): ErrorCode={2}", BitConverter.ToString(frameSent.ToArray()), SequenceUtility.Join<byte>(frameSent, ","), ec);
+                this._logger.LogError("Error while writing request {0} ({1}): ErrorCode={2}", BitConverter.ToString(frameSent.ToArray()), SequenceUtility.Join(frameSent, ","), ec);
                 return false;
             }
 
