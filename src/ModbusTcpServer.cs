@@ -159,10 +159,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         /// <param name="e">The frame received</param>
         protected virtual void OnFrameReceived(FrameEventArgs e)
         {
-            var oldEvent = FrameReceived;
-            if (oldEvent != null)
+            var handler = FrameReceived;
+            if (handler != null)
             {
-                oldEvent(this, e);
+                handler(this, e);
             }
         }
 
@@ -172,10 +172,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         /// <param name="e">The frame sent</param>
         protected virtual void OnFrameSent(FrameEventArgs e)
         {
-            var oldEvent = FrameSent;
-            if (oldEvent != null)
+            var handler = FrameSent;
+            if (handler != null)
             {
-                oldEvent(this, e);
+                handler(this, e);
             }
         }
 
@@ -461,9 +461,8 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                 // Lengths above 65535 lose their upper bits.
                 tcpFrameLength[1 - i] = (Byte)(modbusResponse.Length >> (i * 8) & 0xFF);
             }
-            // The offset 4 is TcpFrameIdentifierSize - TcpFrameLengthSize, so the length field
-            // lands in bytes 4 and 5 of the MBAP header.
-            Buffer.BlockCopy(tcpFrameLength, 0, tcpResponse, 4, 2);
+            // The length field lands in bytes 4 and 5 of the MBAP header.
+            Buffer.BlockCopy(tcpFrameLength, 0, tcpResponse, TcpFrameIdentifierSize - TcpFrameLengthSize, TcpFrameLengthSize);
 
             // copy the modbus response to the tcp response
             Buffer.BlockCopy(modbusResponse, 0, tcpResponse, TcpFrameIdentifierSize, modbusResponse.Length);
@@ -546,10 +545,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
             if (!_keepOnListening) return;
 
             var state = new StreamReadData();
-            state.Data = new byte[6];
+            state.Data = new byte[TcpFrameIdentifierSize];
             state.Client = client;
             state.Stream = client.GetStream();
-            state.Stream.BeginRead(state.Data, 0, 6, ReadHeaderCallback, state);
+            state.Stream.BeginRead(state.Data, 0, TcpFrameIdentifierSize, ReadHeaderCallback, state);
         }
 
         private void ReadHeaderCallback(IAsyncResult iar)
@@ -716,14 +715,14 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         {
             byte[] tcpFrameResponse = null;
             // there are something for us, is it ok?
-            if (numberReadBytes >= 6)
+            if (numberReadBytes >= TcpFrameIdentifierSize)
             {
                 //tcpFrameRequest (6 bytes long) : identifier, length, slaveId and fc
-                var tcpFrameIdentifier = new Byte[6];
-                Buffer.BlockCopy(message, 0, tcpFrameIdentifier, 0, 6);
+                var tcpFrameIdentifier = new Byte[TcpFrameIdentifierSize];
+                Buffer.BlockCopy(message, 0, tcpFrameIdentifier, 0, TcpFrameIdentifierSize);
 
-                var modbusRequest = new Byte[numberReadBytes - 6];
-                Buffer.BlockCopy(message, 6, modbusRequest, 0, numberReadBytes - 6);
+                var modbusRequest = new Byte[numberReadBytes - TcpFrameIdentifierSize];
+                Buffer.BlockCopy(message, TcpFrameIdentifierSize, modbusRequest, 0, numberReadBytes - TcpFrameIdentifierSize);
 
                 if (_activateUsbFramesLogs)
                 {
@@ -784,7 +783,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                             CloseWrapper();
                         }
                     }
-                    while (redo == true);
+                    while (redo);
 
                     modbusResponse = new[] { slaveId, fc/*=100*/, (byte)(deviceIsConnected ? 1 : 0) };
 
