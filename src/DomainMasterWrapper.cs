@@ -118,7 +118,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
 
             if (this._loggerManager != null)
             {
-                ((IDisposable)this._loggerManager).Dispose();
+                this._loggerManager.Dispose();
             }
 
             this._loggerManager = null;

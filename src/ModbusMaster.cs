@@ -110,16 +110,16 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
 
             logger.LogInfo(modbusMessage.Join(","));
 
-            var registerDmessage = new RegisterDeviceMessage<ModbusCollection>();
-            registerDmessage.Initialize(modbusMessage);
+            var registerDeviceMessage = new RegisterDeviceMessage<ModbusCollection>();
+            registerDeviceMessage.Initialize(modbusMessage);
 
             var encoding = new UTF8Encoding();
             // The device data bytes are decoded as UTF-8 to form the symbolic name.
-            string symbolicName = encoding.GetString(registerDmessage.Data.NetworkBytes);
+            string symbolicName = encoding.GetString(registerDeviceMessage.Data.NetworkBytes);
 
             // The message's buffer timeout is applied before the lookup, even when no device is
             // found.
-            this._usbCommunicationManager.SetBufferTimeout(registerDmessage.BufferTimeout);
+            this._usbCommunicationManager.SetBufferTimeout(registerDeviceMessage.BufferTimeout);
 
             logger.LogInfo("Register USB device, symbolic name = {0}", symbolicName);
 
@@ -133,15 +133,15 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         /// </summary>
         public void SetTimeout(byte[] mbapHeader)
         {
-            ushort frameId = BitConverter.ToUInt16(mbapHeader, 2);
+            ushort protocolIdentifier = BitConverter.ToUInt16(mbapHeader, 2);
 
-            switch (frameId)
+            switch (protocolIdentifier)
             {
-                case (ushort)0x0000:
-                case (ushort)0xFFFF:
+                case 0x0000:
+                case 0xFFFF:
                     break;
                 default:
-                    this._usbCommunicationManager.SetBufferTimeout(frameId);
+                    this._usbCommunicationManager.SetBufferTimeout(protocolIdentifier);
                     break;
             }
         }
