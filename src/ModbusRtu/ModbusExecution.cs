@@ -105,11 +105,9 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
                     stream.ReadTimeout = ModbusExecution.ReadBufferTimeout;
 
                     IEnumerable<byte> rawResponse = Read(stream, 4, true);
-                    IEnumerable<byte> crc = Read(stream, 1024, false);
+                    IEnumerable<byte> remainingResponse = Read(stream, 1024, false);
 
-                    var result = rawResponse.Concat(crc).ToArray();
-                    response = result;
-                   
+                    response = rawResponse.Concat(remainingResponse).ToArray();
                 }
                 else
                 {
@@ -199,9 +197,9 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
             byte[] response = new byte[count];
 
             int read = 0;
-            var neededRead = 3; 
+            var remainingAttempts = 3; 
 
-            while (read != count && neededRead > 0)
+            while (read != count && remainingAttempts > 0)
             {
                 try
                 {
@@ -213,7 +211,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
                             throw new EndOfStreamException();
                         }
 
-                        neededRead = 0;
+                        remainingAttempts = 0;
                     }
 
                     read += bytesRead;
@@ -225,11 +223,11 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
                     {
                         if (read > 0)
                         {
-                            neededRead = 0;
+                            remainingAttempts = 0;
                         }
                         else
                         {
-                            neededRead--;
+                            remainingAttempts--;
                             Thread.Sleep(100);
                         }
                     }
@@ -258,7 +256,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
         /// </summary>
         private static byte[] ReadAnswerEndingWithLengthInHeader(Stream stream, byte[] request, int lengthPosition)
         {
-            List<byte> allResponsesbytes = new List<byte>();
+            List<byte> allResponseBytes = new List<byte>();
 
             if ((request == null) || (request.Length < 2) || (stream == null) || (lengthPosition < 2))
             {
@@ -273,7 +271,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
             ReadOnStream(stream, tmpResponse);
 
 
-            allResponsesbytes.AddRange(tmpResponse);
+            allResponseBytes.AddRange(tmpResponse);
 
             if (modbusAddress != tmpResponse[0])
             {
@@ -296,9 +294,9 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer.Modbu
 
             ReadOnStream(stream, tmpResponse);
 
-            allResponsesbytes.AddRange(tmpResponse);
+            allResponseBytes.AddRange(tmpResponse);
 
-            return allResponsesbytes.ToArray();
+            return allResponseBytes.ToArray();
         }
 
 
