@@ -119,18 +119,18 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
         /// </summary>
         public void StartGatewayManagerIfNotRunning(int sessionId)
         {
-            string processName = System.Configuration.ConfigurationManager.AppSettings["GatewayManagerProcessName"];
-            Process[] gMgrProcesses = Process.GetProcessesByName(processName);
-            if (gMgrProcesses.Length == 0)
+            string processName = ConfigurationManager.AppSettings["GatewayManagerProcessName"];
+            Process[] gatewayManagerProcesses = Process.GetProcessesByName(processName);
+            if (gatewayManagerProcesses.Length == 0)
             {
-                var gMgrDirectory = System.Configuration.ConfigurationManager.AppSettings["GatewayManagerPath"];
-                var gMgrProcessName = System.Configuration.ConfigurationManager.AppSettings["GatewayManagerExe"];
+                var gatewayManagerDirectory = ConfigurationManager.AppSettings["GatewayManagerPath"];
+                var gatewayManagerExe = ConfigurationManager.AppSettings["GatewayManagerExe"];
                 // The path is the directory plus a backslash plus the exe name. For example, "Dir"
                 // and "Tool.exe" give "Dir\Tool.exe".
-                string gMgrFullPath = gMgrDirectory + @"\" + gMgrProcessName;
+                string gatewayManagerFullPath = gatewayManagerDirectory + @"\" + gatewayManagerExe;
 
-                var processStart = new ApplicationLauncher();
-                processStart.StartApplication(sessionId, GatewaySettings.RunAsHelperFullPath, gMgrFullPath, gMgrDirectory, "/hidden", null);
+                var applicationLauncher = new ApplicationLauncher();
+                applicationLauncher.StartApplication(sessionId, GatewaySettings.RunAsHelperFullPath, gatewayManagerFullPath, gatewayManagerDirectory, "/hidden", null);
             }
         }
 
@@ -152,7 +152,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
 
         #endregion
 
-        #region INetmanageService members
+        #region INetManageService members
 
         /// <summary>
         /// Answers from the "fakeNetManage" config section instead of a device. The key is the
